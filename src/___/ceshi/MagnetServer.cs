@@ -179,7 +179,7 @@ class MagnetServer
         try
         {
             string strPort = "12303";
-            string strIPAdress = "172.16.1.49";
+            string strIPAdress = System.Configuration.ConfigurationManager.AppSettings["ServerIP"];
             int port = int.Parse(strPort);
             serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Parse(strIPAdress), port);
