@@ -21,6 +21,8 @@ class Meter
             registers[int.Parse(pair[0])] = ushort.Parse(pair[1]);
         }
         using TcpClient client = new TcpClient(host, port);
+        // 每个应答单独发出，如串口转 TCP 转换器
+        client.NoDelay = true;
         NetworkStream stream = client.GetStream();
         List<byte> received = new List<byte>();
         byte[] buffer = new byte[1024];
