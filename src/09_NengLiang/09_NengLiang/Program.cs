@@ -1,5 +1,6 @@
 using log4net;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -80,6 +81,8 @@ namespace NengLiang
         public static int loopTime = 10;
         public static float TRAS = 13.124999f;
         public static Dictionary<int, string[]> RegisterType;
+        // 每个仪表已发送、待应答的寄存器，按发送顺序
+        public static ConcurrentDictionary<Socket, ConcurrentQueue<int>> SendKeyDic = new ConcurrentDictionary<Socket, ConcurrentQueue<int>>();
        
         public static void AddDictionary()
         {
@@ -175,6 +178,7 @@ namespace NengLiang
                             ushort length = ushort.Parse(RegisterType[key][3].ToString());
                             sendBytes = ReadKsepRsgistecs(DevAdd, Code, Start, length);
                             log.Info("发送至" + sockets.RemoteEndPoint?.ToString() + ": " + ToolKit.byteArrayToHexString(sendBytes));
+                            SendKeyDic.GetOrAdd(sockets, new ConcurrentQueue<int>()).Enqueue(key);
                             sockets.Send(sendBytes);
                         }
                     }
@@ -278,6 +282,7 @@ namespace NengLiang
                 }
                 if (length > 0)
                 {
+                    int key = SendKeyDic.GetOrAdd(clientSocket, new ConcurrentQueue<int>()).TryDequeue(out int sent) ? sent : -1;
 
                   string message=  ToolKit.byteArrayToHexString(bytes, length);
                   string revMessage= message.Replace(" ", "");
@@ -302,7 +307,7 @@ namespace NengLiang
                     continue;
                     }
                     log.Info("接收到" + clientSocket.RemoteEndPoint?.ToString() + ": " + message);
-                    JudgmentFunction(revMessage);
+                    JudgmentFunction(revMessage, key);
                 }
             }
         }
@@ -320,6 +325,7 @@ namespace NengLiang
                 {
                     idOnLine.Remove(clientIp);
                     OnLineDic.Remove(clientIp);
+                    SendKeyDic.TryRemove(clientSocket, out _);
                 }
             }
             catch (Exception ex)
@@ -331,7 +337,7 @@ namespace NengLiang
         /// 判断功能类型
         /// </summary>
         /// <param name="message"></param>
-        public static void JudgmentFunction(string message)
+        public static void JudgmentFunction(string message, int sendKey)
         {
             try
             {
@@ -341,7 +347,7 @@ namespace NengLiang
                 {
                     sb.Append(message[i]);
                 }
-                int key = int.Parse(ToolKit.hexStr2Str(sb.ToString().Trim()));
+                int key = Function == "03" ? sendKey : int.Parse(ToolKit.hexStr2Str(sb.ToString().Trim()));
                 if (Function == "03")
                 {
                     //判断取寄存器类型是否存在

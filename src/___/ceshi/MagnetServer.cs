@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -72,6 +73,8 @@ class MagnetServer
     // 用来保存连接用户的对象的   key为用户的ip   value为用户的连接对象
     public static List<string> idOnLine = new List<string>();
     public static Dictionary<string, Socket> OnLineDic = new Dictionary<string, Socket>();
+    // 每个仪表已发送、待应答的寄存器，按发送顺序
+    public static ConcurrentDictionary<Socket, ConcurrentQueue<int>> SendKeyDic = new ConcurrentDictionary<Socket, ConcurrentQueue<int>>();
 
     public static Socket serverSocket;
 
@@ -168,6 +171,7 @@ class MagnetServer
                     byte[] writedata = ReadKsepRsgistecs(device, code, start, length);
                     log.Info("发送至" + clientSocket.RemoteEndPoint + ":  " + ToolKit.byteArrayToHexString(writedata));
                     Console.WriteLine(ToolKit.byteArrayToHexString(writedata));
+                    SendKeyDic.GetOrAdd(clientSocket, new ConcurrentQueue<int>()).Enqueue(key);
                     clientSocket.Send(writedata);
                 }
             }
@@ -250,29 +254,31 @@ class MagnetServer
             }
             else if (length > 0)
             {
+                int key = SendKeyDic.GetOrAdd(clientSocket, new ConcurrentQueue<int>()).TryDequeue(out int sent) ? sent : -1;
                 string message = ToolKit.byteArrayToHexString(buffer, length);
+                string revMessage = message.Replace(" ", "");
                 sbData.Clear();
                 sbCrc.Clear();
-                for (int i = 0; i < message.Length - 4; i++)
+                for (int i = 0; i < revMessage.Length - 4; i++)
                 {
-                    sbData.Append(message[i]);
+                    sbData.Append(revMessage[i]);
                 }
-                for (int i = message.Length - 4; i < message.Length; i++)
+                for (int i = revMessage.Length - 4; i < revMessage.Length; i++)
                 {
-                    sbCrc.Append(message[i]);
+                    sbCrc.Append(revMessage[i]);
                 }
 
                 if (CRC.CRCForModbus(sbData.ToString().ToUpper()) != sbCrc.ToString().ToUpper())
                 {
                     log.Info("接收数据校验失败; " + clientSocket.RemoteEndPoint + ": " + message);
                     Console.WriteLine("接收数据校验失败: " + clientSocket.RemoteEndPoint + ": " + message);
-                    break;
+                    continue;
                 }
                 else
                 {
                     log.Info("接收到" + clientSocket.RemoteEndPoint + ": " + message);
                     message = message.Replace(" ", "");
-                    JudgmentFunction(message);
+                    JudgmentFunction(message, key);
                 }
 
             }
@@ -293,6 +299,7 @@ class MagnetServer
             {
                 idOnLine.Remove(clientIp);
                 OnLineDic.Remove(clientIp);
+                SendKeyDic.TryRemove(clientSocket, out _);
             }
         }
         catch (Exception e)
@@ -302,7 +309,7 @@ class MagnetServer
 
     }
 
-    public static void JudgmentFunction(string message)
+    public static void JudgmentFunction(string message, int sendKey)
     {
         //目的解析数据进如何功能
         try
@@ -311,9 +318,9 @@ class MagnetServer
             StringBuilder sbQname = new StringBuilder("");
             for (int i = 4; i < 8; i++)
             {
-                sbQname.Append(message);
+                sbQname.Append(message[i]);
             }
-            int key = int.Parse(ToolKit.hexStr2Str(sbQname.ToString().Trim()));
+            int key = funcode == "03" ? sendKey : int.Parse(ToolKit.hexStr2Str(sbQname.ToString().Trim()));
             if (funcode == "03")
             {
                 if (RegisterType.ContainsKey(key) && RegisterType[key][2][1] != 'n')
