@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using CRClib;
 using ToolKitlib;
 using Xunit;
@@ -48,12 +49,27 @@ public class JobTests
         server.WaitFor("上线了");
         server.Type("abc");
         server.WaitFor("输入波特率错误:");
-        AnswerFirstFrames(server, meter.GetStream());
-        for (int i = 3; i < 50; i++)
+        Assert.Equal("01 03 00 00 00 02 C4 0B", ReadFrame(meter.GetStream()));
+        // 轮询中另一仪表上线，第三轮收到一帧后断开
+        using TcpClient other = server.Connect();
+        other.GetStream().ReadTimeout = 30000;
+        Task dropped = Task.Run(() => { ReadFrame(other.GetStream()); other.Close(); });
+        AnswerFirstFrames(server, meter.GetStream(), false);
+        for (int i = 6; i < 50; i++)
             ReadFrame(meter.GetStream());
-        server.Type("-1");
+        // -1.5 与 -1 同为 -1 毫秒：停止发送
+        server.Type("-1.5");
         server.WaitFor("发送报文间隔:-1 毫秒");
         Assert.False(meter.Client.Poll(1000000, SelectMode.SelectRead));
+        server.Type("20");
+        AnswerNextCycle(server, meter.GetStream());
+        dropped.Wait();
+        server.WaitFor("下线了");
+        Thread.Sleep(1500);
+        Assert.False(server.Exited);
+        server.EndInput();
+        Thread.Sleep(500);
+        Assert.Equal(1, server.Count("输入波特率错误:"));
         string endPoint = meter.Client.LocalEndPoint.ToString();
         meter.Close();
         server.WaitFor(endPoint + "下线了");
@@ -66,18 +82,27 @@ public class JobTests
         using Server server = new Server(MagnetDir, "MagnetServer.dll");
         using TcpClient meter = server.Connect();
         server.WaitFor("上线了");
-        AnswerFirstFrames(server, meter.GetStream());
+        // 另一仪表收到第一帧即断开
+        using TcpClient other = server.Connect();
+        Task dropped = Task.Run(() => { ReadFrame(other.GetStream()); other.Close(); });
+        AnswerFirstFrames(server, meter.GetStream(), true);
         server.WaitFor("01 03 00 13 00 01 75 CF");
+        for (int i = 6; i < 50; i++)
+            ReadFrame(meter.GetStream());
+        dropped.Wait();
+        AnswerNextCycle(server, meter.GetStream());
         string endPoint = meter.Client.LocalEndPoint.ToString();
         meter.Close();
         server.WaitFor(endPoint + "下线了");
         Assert.Contains("接收到" + endPoint, server.Log());
     }
 
-    // 应答前三帧：瞬时流量 12345，CRC 错误的供水温度，回水温度 40
-    static void AnswerFirstFrames(Server server, NetworkStream stream)
+    // 应答前六帧：瞬时流量 12345，CRC 错误的供水温度，回水温度 40，分两段的采样值 100，
+    // 合在一起的累计流量整数 7 和累计流量小数 5；其余不应答
+    static void AnswerFirstFrames(Server server, NetworkStream stream, bool readFirst)
     {
-        Assert.Equal("01 03 00 00 00 02 C4 0B", ReadFrame(stream));
+        if (readFirst)
+            Assert.Equal("01 03 00 00 00 02 C4 0B", ReadFrame(stream));
         stream.Write(new byte[] { 0x01, 0x03, 0x04, 0x00, 0x00, 0x30, 0x39, 0x2E, 0x21 });
         server.WaitFor("瞬时流量:12m³/h");
         Assert.Equal("01 03 00 02 00 01 25 CA", ReadFrame(stream));
@@ -86,6 +111,24 @@ public class JobTests
         ReadFrame(stream);
         stream.Write(new byte[] { 0x01, 0x03, 0x02, 0x00, 0x28, 0xB8, 0x5A });
         server.WaitFor("回水温度:40℃");
+        ReadFrame(stream);
+        stream.Write(new byte[] { 0x01, 0x03, 0x02 });
+        Thread.Sleep(300);
+        stream.Write(new byte[] { 0x00, 0x64, 0xB9, 0xAF });
+        ReadFrame(stream);
+        ReadFrame(stream);
+        stream.Write(new byte[] { 0x01, 0x03, 0x04, 0x00, 0x00, 0x00, 0x07, 0xBB, 0xF1, 0x01, 0x03, 0x02, 0x00, 0x05, 0x78, 0x47 });
+        server.WaitFor("采样值:100");
+        server.WaitFor("累计流量整数:7");
+        server.WaitFor("累计流量小数:0.5");
+    }
+
+    // 下一轮的第一帧仍按瞬时流量解析：54321
+    static void AnswerNextCycle(Server server, NetworkStream stream)
+    {
+        Assert.Equal("01 03 00 00 00 02 C4 0B", ReadFrame(stream));
+        stream.Write(new byte[] { 0x01, 0x03, 0x04, 0x00, 0x00, 0xD4, 0x31, 0x64, 0xE7 });
+        server.WaitFor("瞬时流量:54m³/h");
     }
 
     static string ReadFrame(NetworkStream stream)
@@ -138,7 +181,17 @@ sealed class Server : IDisposable
         }
     }
 
+    public bool Exited => process.HasExited;
+
     public void Type(string line) => process.StandardInput.WriteLine(line);
+
+    public void EndInput() => process.StandardInput.Close();
+
+    public int Count(string text)
+    {
+        lock (lines)
+            return lines.Count(line => line.Contains(text));
+    }
 
     public void WaitFor(string text)
     {

@@ -76,7 +76,7 @@ namespace NengLiang
 
         public  static Socket serverSocket;
         public static List<string> idOnLine = new List<string>();
-        public static Dictionary<string, Socket> OnLineDic = new Dictionary<string, Socket>();
+        public static ConcurrentDictionary<string, Socket> OnLineDic = new ConcurrentDictionary<string, Socket>();
         public static Encoding encoding = Encoding.Default;
         public static int loopTime = 10;
         public static float TRAS = 13.124999f;
@@ -162,10 +162,12 @@ namespace NengLiang
                     byte[] sendBytes;
                     foreach (Socket sockets in OnLineDic.Values)
                     {
+                        // 每轮重新对应，上一轮未应答的寄存器不再占位
+                        SendKeyDic[sockets] = new ConcurrentQueue<int>();
                         foreach (int key in RegisterType.Keys)
                         {
 
-                            if (TRAS == -1)
+                            if (ms < 0)
                             {
                                 continue;
                             }
@@ -179,7 +181,8 @@ namespace NengLiang
                             sendBytes = ReadKsepRsgistecs(DevAdd, Code, Start, length);
                             log.Info("发送至" + sockets.RemoteEndPoint?.ToString() + ": " + ToolKit.byteArrayToHexString(sendBytes));
                             SendKeyDic.GetOrAdd(sockets, new ConcurrentQueue<int>()).Enqueue(key);
-                            sockets.Send(sendBytes);
+                            // 仪表已断开时不再发送，由接收线程将其下线
+                            try { sockets.Send(sendBytes); } catch (SocketException) { break; }
                         }
                     }
 
@@ -223,11 +226,12 @@ namespace NengLiang
 
         private static void BaudRate()
         {
-            while (true)
+            string line;
+            while ((line = Console.ReadLine()) != null)// 输入结束时不再读取
             {
                 try
                 {
-                    TRAS= float.Parse(Console.ReadLine().ToString());
+                    TRAS= float.Parse(line);
                 }
                 catch (Exception ex)
                 {
@@ -260,6 +264,7 @@ namespace NengLiang
            
             StringBuilder s=new StringBuilder("");
             StringBuilder s1 = new StringBuilder("");
+            List<byte> rev = new List<byte>();// 尚未切成整帧的接收数据
             while (true)
             {
                 byte[] bytes = new byte[1024];
@@ -280,8 +285,12 @@ namespace NengLiang
                     Console.WriteLine(clientSocket.RemoteEndPoint.ToString() + "下线了");
                     return;
                 }
-                if (length > 0)
+                rev.AddRange(bytes.Take(length));
+                // 按功能码和字节数切出整帧应答，每帧对应一个已发送的寄存器
+                while (rev.Count >= 3 && rev.Count >= (length = rev[1] == 0x03 ? rev[2] + 5 : rev[1] == 0x10 ? 8 : rev[1] > 0x80 ? 5 : rev.Count))
                 {
+                    bytes = rev.GetRange(0, length).ToArray();
+                    rev.RemoveRange(0, length);
                     int key = SendKeyDic.GetOrAdd(clientSocket, new ConcurrentQueue<int>()).TryDequeue(out int sent) ? sent : -1;
 
                   string message=  ToolKit.byteArrayToHexString(bytes, length);
@@ -318,13 +327,13 @@ namespace NengLiang
             {
                 if (isAdd)
                 {
-                    idOnLine.Add(clientIp);
-                    OnLineDic.Add(clientIp, clientSocket);
+                    lock (idOnLine) idOnLine.Add(clientIp);
+                    OnLineDic.TryAdd(clientIp, clientSocket);
                 }
                 else
                 {
-                    idOnLine.Remove(clientIp);
-                    OnLineDic.Remove(clientIp);
+                    lock (idOnLine) idOnLine.Remove(clientIp);
+                    OnLineDic.TryRemove(clientIp, out _);
                     SendKeyDic.TryRemove(clientSocket, out _);
                 }
             }

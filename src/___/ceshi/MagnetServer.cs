@@ -72,7 +72,7 @@ class MagnetServer
 
     // 用来保存连接用户的对象的   key为用户的ip   value为用户的连接对象
     public static List<string> idOnLine = new List<string>();
-    public static Dictionary<string, Socket> OnLineDic = new Dictionary<string, Socket>();
+    public static ConcurrentDictionary<string, Socket> OnLineDic = new ConcurrentDictionary<string, Socket>();
     // 每个仪表已发送、待应答的寄存器，按发送顺序
     public static ConcurrentDictionary<Socket, ConcurrentQueue<int>> SendKeyDic = new ConcurrentDictionary<Socket, ConcurrentQueue<int>>();
 
@@ -164,6 +164,8 @@ class MagnetServer
             byte code = 0x03; //功能码
             foreach (Socket clientSocket in OnLineDic.Values)
             {
+                // 每轮重新对应，上一轮未应答的寄存器不再占位
+                SendKeyDic[clientSocket] = new ConcurrentQueue<int>();
                 foreach (int key in RegisterType.Keys)
                 {
                     ushort start = (ushort)key;
@@ -172,7 +174,8 @@ class MagnetServer
                     log.Info("发送至" + clientSocket.RemoteEndPoint + ":  " + ToolKit.byteArrayToHexString(writedata));
                     Console.WriteLine(ToolKit.byteArrayToHexString(writedata));
                     SendKeyDic.GetOrAdd(clientSocket, new ConcurrentQueue<int>()).Enqueue(key);
-                    clientSocket.Send(writedata);
+                    // 仪表已断开时不再发送，由接收线程将其下线
+                    try { clientSocket.Send(writedata); } catch (SocketException) { break; }
                 }
             }
         }
@@ -226,6 +229,7 @@ class MagnetServer
     {
         StringBuilder sbData = new StringBuilder("");
         StringBuilder sbCrc = new StringBuilder("");
+        List<byte> rev = new List<byte>();// 尚未切成整帧的接收数据
         while (true)
         {
             //实例化一个内存 用来存储接收到的数据
@@ -252,8 +256,12 @@ class MagnetServer
                 break;
 
             }
-            else if (length > 0)
+            rev.AddRange(buffer.Take(length));
+            // 按功能码和字节数切出整帧应答，每帧对应一个已发送的寄存器
+            while (rev.Count >= 3 && rev.Count >= (length = rev[1] == 0x03 ? rev[2] + 5 : rev[1] == 0x10 ? 8 : rev[1] > 0x80 ? 5 : rev.Count))
             {
+                buffer = rev.GetRange(0, length).ToArray();
+                rev.RemoveRange(0, length);
                 int key = SendKeyDic.GetOrAdd(clientSocket, new ConcurrentQueue<int>()).TryDequeue(out int sent) ? sent : -1;
                 string message = ToolKit.byteArrayToHexString(buffer, length);
                 string revMessage = message.Replace(" ", "");
@@ -292,13 +300,13 @@ class MagnetServer
         {
             if (isAdd)
             {
-                idOnLine.Add(clientIp);
-                OnLineDic.Add(clientIp, clientSocket);
+                lock (idOnLine) idOnLine.Add(clientIp);
+                OnLineDic.TryAdd(clientIp, clientSocket);
             }
             else
             {
-                idOnLine.Remove(clientIp);
-                OnLineDic.Remove(clientIp);
+                lock (idOnLine) idOnLine.Remove(clientIp);
+                OnLineDic.TryRemove(clientIp, out _);
                 SendKeyDic.TryRemove(clientSocket, out _);
             }
         }
