@@ -163,7 +163,7 @@ namespace NengLiang
                     foreach (Socket sockets in OnLineDic.Values)
                     {
                         // 每轮重新对应，上一轮未应答的寄存器不再占位
-                        SendKeyDic[sockets] = new ConcurrentQueue<int>();
+                        ConcurrentQueue<int> sentKeys = SendKeyDic[sockets] = new ConcurrentQueue<int>();
                         foreach (int key in RegisterType.Keys)
                         {
 
@@ -180,7 +180,7 @@ namespace NengLiang
                             ushort length = ushort.Parse(RegisterType[key][3].ToString());
                             sendBytes = ReadKsepRsgistecs(DevAdd, Code, Start, length);
                             log.Info("发送至" + sockets.RemoteEndPoint?.ToString() + ": " + ToolKit.byteArrayToHexString(sendBytes));
-                            SendKeyDic.GetOrAdd(sockets, new ConcurrentQueue<int>()).Enqueue(key);
+                            sentKeys.Enqueue(key);
                             // 仪表已断开时不再发送，由接收线程将其下线
                             try { sockets.Send(sendBytes); } catch (SocketException) { break; }
                         }

@@ -165,7 +165,7 @@ class MagnetServer
             foreach (Socket clientSocket in OnLineDic.Values)
             {
                 // 每轮重新对应，上一轮未应答的寄存器不再占位
-                SendKeyDic[clientSocket] = new ConcurrentQueue<int>();
+                ConcurrentQueue<int> sentKeys = SendKeyDic[clientSocket] = new ConcurrentQueue<int>();
                 foreach (int key in RegisterType.Keys)
                 {
                     ushort start = (ushort)key;
@@ -173,7 +173,7 @@ class MagnetServer
                     byte[] writedata = ReadKsepRsgistecs(device, code, start, length);
                     log.Info("发送至" + clientSocket.RemoteEndPoint + ":  " + ToolKit.byteArrayToHexString(writedata));
                     Console.WriteLine(ToolKit.byteArrayToHexString(writedata));
-                    SendKeyDic.GetOrAdd(clientSocket, new ConcurrentQueue<int>()).Enqueue(key);
+                    sentKeys.Enqueue(key);
                     // 仪表已断开时不再发送，由接收线程将其下线
                     try { clientSocket.Send(writedata); } catch (SocketException) { break; }
                 }
