@@ -20,11 +20,11 @@ using Xunit;
 /// </summary>
 public class JobTests
 {
-    const string NengLiangDir = "src/09_NengLiang/09_NengLiang";
-    const string MagnetDir = "src/___/ceshi";
+    const string NengLiangDir = "src/NengLiang";
+    const string MagnetDir = "src/MagnetServer";
 
     [Theory]
-    [InlineData(NengLiangDir, "09_NengLiang.dll")]
+    [InlineData(NengLiangDir, "NengLiang.dll")]
     [InlineData(MagnetDir, "MagnetServer.dll")]
     public void PortTakenIsReported(string project, string dll)
     {
@@ -44,7 +44,7 @@ public class JobTests
     [Fact]
     public void NengLiangPollsDecodesAndTakesTypedInterval()
     {
-        using Server server = new Server(NengLiangDir, "09_NengLiang.dll");
+        using Server server = new Server(NengLiangDir, "NengLiang.dll");
         using TcpClient meter = server.Connect();
         server.WaitFor("上线了");
         server.Type("abc");
