@@ -249,8 +249,8 @@ public class RuleTests
     [Fact]
     public void ReadFramesCarryTheCrcLowByteFirst()
     {
-        Assert.Equal("01 03 00 13 00 01 75 CF", ToolKit.byteArrayToHexString(NengLiang.NengLiang.ReadKsepRsgistecs(1, 3, 19, 1)));
-        Assert.Equal("01 03 00 02 00 01 25 CA", ToolKit.byteArrayToHexString(MagnetServer.ReadKsepRsgistecs(1, 3, 2, 1)));
+        Assert.Equal("01 03 00 13 00 01 75 CF", ToolKit.byteArrayToHexString(NengLiang.NengLiang.ReadKeepRegisters(1, 3, 19, 1)));
+        Assert.Equal("01 03 00 02 00 01 25 CA", ToolKit.byteArrayToHexString(MagnetServer.ReadKeepRegisters(1, 3, 2, 1)));
     }
 
     [Fact]

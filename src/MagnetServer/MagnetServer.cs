@@ -170,7 +170,7 @@ class MagnetServer
                 {
                     ushort start = (ushort)key;
                     ushort length = ushort.Parse(RegisterType[key][3].ToString());
-                    byte[] writedata = ReadKsepRsgistecs(device, code, start, length);
+                    byte[] writedata = ReadKeepRegisters(device, code, start, length);
                     log.Info("发送至" + clientSocket.RemoteEndPoint + ":  " + ToolKit.byteArrayToHexString(writedata));
                     Console.WriteLine(ToolKit.byteArrayToHexString(writedata));
                     sentKeys.Enqueue(key);
@@ -359,7 +359,7 @@ class MagnetServer
     /// <param name="start">数据域(读取寄存器的起始地址)</param>
     /// <param name="length">数据域(读取寄存器的长度)</param>
     /// <returns></returns>
-    public static byte[] ReadKsepRsgistecs(byte devAdd, byte code, UInt16 start, UInt16 length)
+    public static byte[] ReadKeepRegisters(byte devAdd, byte code, UInt16 start, UInt16 length)
     {
         List<byte> list = new List<byte>();
         list.Add(devAdd);

@@ -178,7 +178,7 @@ namespace NengLiang
 
                             ushort Start = (ushort)key;
                             ushort length = ushort.Parse(RegisterType[key][3].ToString());
-                            sendBytes = ReadKsepRsgistecs(DevAdd, Code, Start, length);
+                            sendBytes = ReadKeepRegisters(DevAdd, Code, Start, length);
                             log.Info("发送至" + sockets.RemoteEndPoint?.ToString() + ": " + ToolKit.byteArrayToHexString(sendBytes));
                             sentKeys.Enqueue(key);
                             // 仪表已断开时不再发送，由接收线程将其下线
@@ -396,7 +396,7 @@ namespace NengLiang
         /// <param name="start"></param>
         /// <param name="length"></param>
         /// <returns></returns>
-        public static byte[] ReadKsepRsgistecs(byte devAdd, byte code, ushort start, ushort length)
+        public static byte[] ReadKeepRegisters(byte devAdd, byte code, ushort start, ushort length)
         {
             List<byte> keepRegisters = new List<byte>();
             keepRegisters.Add(devAdd);
