@@ -29,8 +29,8 @@ namespace CRClib
             //CRC寄存器全为1
             int CRC_Reg = 0xFFFF;
 
-            int bufferLenth = buffer.Length;
-            for (int i = 0; i < bufferLenth; i++)
+            int bufferLength = buffer.Length;
+            for (int i = 0; i < bufferLength; i++)
             {
                 //把第一个8位二进制数据与 CRC 寄存器的低8位相异或，把结果放于 CRC 寄存器
                 CRC_Reg ^= buffer[i];

@@ -389,8 +389,8 @@ class MagnetServer
         {
             //开始读第3个字节即可 数据地址域占用几了1个字节 指令和功能码占用一个字节  读出的字节数占用一个字节
             //有效数据位字节数
-            string t = message[4].ToString() + message[5].ToString();
-            int length = int.Parse(ToolKit.hexStr2Str(t));
+            string hexLength = message[4].ToString() + message[5].ToString();
+            int length = int.Parse(ToolKit.hexStr2Str(hexLength));
             StringBuilder valueData = new StringBuilder("");
             for (int i = 6; i < 6 + length * 2; i++)
             {

@@ -160,10 +160,10 @@ namespace NengLiang
                     byte DevAdd = 0x01;
                     byte Code = 0x03;
                     byte[] sendBytes;
-                    foreach (Socket sockets in OnLineDic.Values)
+                    foreach (Socket clientSocket in OnLineDic.Values)
                     {
                         // 每轮重新对应，上一轮未应答的寄存器不再占位
-                        ConcurrentQueue<int> sentKeys = SendKeyDic[sockets] = new ConcurrentQueue<int>();
+                        ConcurrentQueue<int> sentKeys = SendKeyDic[clientSocket] = new ConcurrentQueue<int>();
                         foreach (int key in RegisterType.Keys)
                         {
 
@@ -179,10 +179,10 @@ namespace NengLiang
                             ushort Start = (ushort)key;
                             ushort length = ushort.Parse(RegisterType[key][3].ToString());
                             sendBytes = ReadKeepRegisters(DevAdd, Code, Start, length);
-                            log.Info("发送至" + sockets.RemoteEndPoint?.ToString() + ": " + ToolKit.byteArrayToHexString(sendBytes));
+                            log.Info("发送至" + clientSocket.RemoteEndPoint?.ToString() + ": " + ToolKit.byteArrayToHexString(sendBytes));
                             sentKeys.Enqueue(key);
                             // 仪表已断开时不再发送，由接收线程将其下线
-                            try { sockets.Send(sendBytes); } catch (SocketException) { break; }
+                            try { clientSocket.Send(sendBytes); } catch (SocketException) { break; }
                         }
                     }
 
@@ -262,8 +262,8 @@ namespace NengLiang
         private static void ReceiveMsg(Socket clientSocket)
         {
            
-            StringBuilder s=new StringBuilder("");
-            StringBuilder s1 = new StringBuilder("");
+            StringBuilder sbData=new StringBuilder("");
+            StringBuilder sbCrc = new StringBuilder("");
             List<byte> rev = new List<byte>();// 尚未切成整帧的接收数据
             while (true)
             {
@@ -295,21 +295,21 @@ namespace NengLiang
 
                   string message=  ToolKit.byteArrayToHexString(bytes, length);
                   string revMessage= message.Replace(" ", "");
-                    s.Clear();
-                    s1.Clear();
+                    sbData.Clear();
+                    sbCrc.Clear();
 
                     for (int i = 0; i < revMessage.Length - 4; i++)
                     {
-                        s.Append(revMessage[i]);
+                        sbData.Append(revMessage[i]);
                     }
 
                     for (int i = revMessage.Length - 4; i < revMessage.Length; i++)
                     {
-                        s1.Append(revMessage[i]);
+                        sbCrc.Append(revMessage[i]);
                     }
-                    string checkMessage = CRC.CRCForModbus(s.ToString().ToUpper());
+                    string checkMessage = CRC.CRCForModbus(sbData.ToString().ToUpper());
 
-                    if (checkMessage != s1.ToString().ToUpper())
+                    if (checkMessage != sbCrc.ToString().ToUpper())
                     {
                     log.Info("接收" + clientSocket.RemoteEndPoint?.ToString() + "数据校验失败: " + message);
                     Console.WriteLine("接收" + clientSocket.RemoteEndPoint?.ToString() + "数据校验失败: " + message);
@@ -423,13 +423,13 @@ namespace NengLiang
             {
                 string hexLength = message[4].ToString() + message[5].ToString();
                 int length = int.Parse(ToolKit.hexStr2Str(hexLength));
-                StringBuilder nameRead = new StringBuilder("");
+                StringBuilder valueData = new StringBuilder("");
                 for (int i = 6; i < 6 + length * 2; i++)
                 {
-                    nameRead.Append(message[i]);
+                    valueData.Append(message[i]);
                 }
 
-                Int64 number = Convert.ToInt64(nameRead.ToString().Trim(), 16);
+                Int64 number = Convert.ToInt64(valueData.ToString().Trim(), 16);
 
                 string type = RegisterType[key][1].ToLower();
                 if (type == "ulong")
