@@ -11,9 +11,8 @@ namespace CRClib
         /// <returns></returns>
         public static string CRCForModbus(string data)
         {
-            string OriginalData = data;
             //去除左右两侧空格
-            string StrTemp = OriginalData.Trim();
+            string StrTemp = data.Trim();
 
             string strTemp1 = StrTemp.Replace(" ", "");
             //将半角','替换为空格
@@ -58,7 +57,7 @@ namespace CRClib
         {
             hexString = hexString.Replace(" ", "");
             if ((hexString.Length % 2) != 0)
-                hexString = hexString.Insert(hexString.Length - 1, 0.ToString());
+                hexString = hexString.Insert(hexString.Length - 1, "0");
             byte[] returnBytes = new byte[hexString.Length / 2];
             for (int i = 0; i < returnBytes.Length; i++)
                 returnBytes[i] = Convert.ToByte(hexString.Substring(i * 2, 2), 16);

@@ -169,7 +169,7 @@ class MagnetServer
                 foreach (int key in RegisterType.Keys)
                 {
                     ushort start = (ushort)key;
-                    ushort length = ushort.Parse(RegisterType[key][3].ToString());
+                    ushort length = ushort.Parse(RegisterType[key][3]);
                     byte[] writedata = ReadKeepRegisters(device, code, start, length);
                     log.Info("发送至" + clientSocket.RemoteEndPoint + ":  " + ToolKit.byteArrayToHexString(writedata));
                     Console.WriteLine(ToolKit.byteArrayToHexString(writedata));
@@ -185,9 +185,8 @@ class MagnetServer
     {
         try
         {
-            string strPort = "12303";
             string strIPAdress = System.Configuration.ConfigurationManager.AppSettings["ServerIP"];
-            int port = int.Parse(strPort);
+            int port = 12303;
             serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Parse(strIPAdress), port);
             serverSocket.Bind(iPEndPoint);
@@ -285,8 +284,7 @@ class MagnetServer
                 else
                 {
                     log.Info("接收到" + clientSocket.RemoteEndPoint + ": " + message);
-                    message = message.Replace(" ", "");
-                    JudgmentFunction(message, key);
+                    JudgmentFunction(revMessage, key);
                 }
 
             }
@@ -377,8 +375,7 @@ class MagnetServer
         list.Add(ToolKit.stringToByteArray(Crc)[0]);
         list.Add(ToolKit.stringToByteArray(Crc)[1]);
 
-        byte[] sendBytes = ToolKit.listToBytes(list);
-        return sendBytes;
+        return ToolKit.listToBytes(list);
     }
     /// <summary>
     /// 读数据
@@ -402,13 +399,11 @@ class MagnetServer
             string dataType = RegisterType[key][1].ToLower();
             if (dataType == "ulong")
             {
-                ulong result = (ulong)(regValue);
-                analysisUnit(RegisterType[key][0], result);
+                analysisUnit(RegisterType[key][0], (ulong)regValue);
             }
             else
             {
-                uint result = (uint)(regValue);
-                analysisUnit(RegisterType[key][0], result);
+                analysisUnit(RegisterType[key][0], (uint)regValue);
             }
         }
         catch (Exception e)

@@ -177,7 +177,7 @@ namespace NengLiang
                             }
 
                             ushort Start = (ushort)key;
-                            ushort length = ushort.Parse(RegisterType[key][3].ToString());
+                            ushort length = ushort.Parse(RegisterType[key][3]);
                             sendBytes = ReadKeepRegisters(DevAdd, Code, Start, length);
                             log.Info("发送至" + clientSocket.RemoteEndPoint?.ToString() + ": " + ToolKit.byteArrayToHexString(sendBytes));
                             sentKeys.Enqueue(key);
@@ -409,8 +409,7 @@ namespace NengLiang
             string keepCmd = CRC.CRCForModbus(ToolKit.byteArrayToHexString(cmdBytes));
             keepRegisters.Add(ToolKit.stringToByteArray(keepCmd)[0]);
             keepRegisters.Add(ToolKit.stringToByteArray(keepCmd)[1]);
-            byte[] sendByte = ToolKit.listToBytes(keepRegisters);
-            return sendByte;
+            return ToolKit.listToBytes(keepRegisters);
         }
 
         /// <summary>
@@ -434,13 +433,11 @@ namespace NengLiang
                 string type = RegisterType[key][1].ToLower();
                 if (type == "ulong")
                 {
-                    ulong ValueRead = (ulong)number;
-                    analysisUnit(RegisterType[key][0], ValueRead);
+                    analysisUnit(RegisterType[key][0], (ulong)number);
                 }
                 else
                 {
-                    uint ValueRead = (uint)number;
-                    analysisUnit(RegisterType[key][0], ValueRead);
+                    analysisUnit(RegisterType[key][0], (uint)number);
                 }
 
 

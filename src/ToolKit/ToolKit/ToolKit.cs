@@ -291,9 +291,9 @@ namespace ToolKitlib
             
             for (int i = redundant.Length - 1; i >= 0; i--)
             {
-                sb.Append(redundant[i].ToString());
+                sb.Append(redundant[i]);
             }
-            return Convert.ToInt32((sb.ToString()), 16).ToString();
+            return Convert.ToInt32(sb.ToString(), 16).ToString();
            
         }
         /// <summary>
@@ -315,25 +315,25 @@ namespace ToolKitlib
             {
                 if (counter != 0 && i % 2 == 0)
                 {
-                    data_S.Append((Convert.ToInt32(hexStr2Str(temp.ToString()))).ToString()).Append("-");
+                    data_S.Append(Convert.ToInt32(hexStr2Str(temp.ToString())).ToString()).Append("-");
                     temp.Clear();
                     counter = 0;
                 }
 
-                temp.Append(((char)byte_pass[i]).ToString());
+                temp.Append((char)byte_pass[i]);
 
                 if (i == byte_pass.Length - 1)
                 {
-                    data_S.Append((Convert.ToInt32(hexStr2Str(temp.ToString()))).ToString()).Append("-");
+                    data_S.Append(Convert.ToInt32(hexStr2Str(temp.ToString())).ToString()).Append("-");
                     temp.Clear();
                 }
                 counter++;
             }
             result = data_S.ToString().Split(new char[] { '-' });
-            byte byte11 = byte.Parse(result[0].ToString());
-            byte byte22 = byte.Parse(result[1].ToString());
-            byte byte33 = byte.Parse(result[2].ToString());
-            byte byte44 = byte.Parse(result[3].ToString());
+            byte byte11 = byte.Parse(result[0]);
+            byte byte22 = byte.Parse(result[1]);
+            byte byte33 = byte.Parse(result[2]);
+            byte byte44 = byte.Parse(result[3]);
             bytes = new byte[] { byte11, byte22, byte33, byte44 };
             float value = BitConverter.ToSingle(bytes, 0);
             return value;
