@@ -291,7 +291,7 @@ namespace NengLiang
                 {
                     bytes = rev.GetRange(0, length).ToArray();
                     rev.RemoveRange(0, length);
-                    int key = SendKeyDic.GetOrAdd(clientSocket, new ConcurrentQueue<int>()).TryDequeue(out int sent) ? sent : -1;
+                    int key = SendKeyDic.TryGetValue(clientSocket, out ConcurrentQueue<int> sentKeys) && sentKeys.TryDequeue(out int sent) ? sent : -1;
 
                   string message=  ToolKit.byteArrayToHexString(bytes, length);
                   string revMessage= message.Replace(" ", "");
